@@ -1348,8 +1348,17 @@ namespace UpUpdater
                             this.bandConnected = true;
                         }
                         // CHECKED_FOR_UPDATES switches the worker to CHECKING, which overrides the
-                        // POLLING set just above.
-                        startStepOnMainThread(this.stepCHECKED_FOR_UPDATES, null);
+                        // POLLING set just above. A low battery is warned of once instead, and
+                        // that screen switches the worker to CHARGING.
+                        if (this.firmwareConnector.GetBatteryPercentage() < Constants.BATTERY_TOO_LOW && !this.batteryTooLowAlreadyWarned)
+                        {
+                            this.batteryTooLowAlreadyWarned = true;
+                            startStepOnMainThread(this.stepERROR_BATTERY_NEEDS_CHARGING, null);
+                        }
+                        else
+                        {
+                            startStepOnMainThread(this.stepCHECKED_FOR_UPDATES, null);
+                        }
                         break;
                     }
                 case WaitResult.WAIT_RESULT_TOO_MANY_DEVICES:
