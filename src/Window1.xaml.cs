@@ -1350,7 +1350,7 @@ namespace UpUpdater
                         // CHECKED_FOR_UPDATES switches the worker to CHECKING, which overrides the
                         // POLLING set just above. A low battery is warned of once instead, and
                         // that screen switches the worker to CHARGING.
-                        if (this.firmwareConnector.GetBatteryPercentage() < Constants.BATTERY_TOO_LOW && !this.batteryTooLowAlreadyWarned)
+                        if (!this.batteryTooLowAlreadyWarned && this.firmwareConnector.GetBatteryPercentage() < Constants.BATTERY_TOO_LOW)
                         {
                             this.batteryTooLowAlreadyWarned = true;
                             startStepOnMainThread(this.stepERROR_BATTERY_NEEDS_CHARGING, null);
