@@ -46,9 +46,8 @@ namespace UpUpdater
                 return WaitResult.WAIT_RESULT_TOO_MANY_DEVICES;
             }
 
-            // Only error_no_device maps to too many tries; any other failed scan result falls
-            // through and is reported as success.
-            if (scanResult == ScanResult.error_no_device)
+            // Any other failed scan result, no device or a generic error, maps to too many tries.
+            if (scanResult != ScanResult.success)
             {
                 return WaitResult.WAIT_RESULT_TOO_MANY_TRIES;
             }
@@ -102,8 +101,7 @@ namespace UpUpdater
         public string GetEmbeddedFirmwareVersion()
         {
             string firmware = string.Format(Constants.FIRMWARE_RESOURCE_LOCATION, this.GetEmbeddedFirmwareName());
-            // GetTempFileName creates a new empty file on every call, so each version check leaves
-            // its own temp file on disk.
+            // GetTempFileName creates a new empty file on every call; it is deleted once read.
             string outputFilePath = Path.GetTempFileName();
 
             // WriteOutFile returns null when the resource is missing, and that null is passed to
@@ -111,6 +109,7 @@ namespace UpUpdater
             string newFilePath = Program.WriteOutFile(outputFilePath, firmware);
 
             var fwVersion = MXDFUManagerWrapper.Instance.GetFirmwareVersion(newFilePath);
+            File.Delete(outputFilePath);
             return fwVersion;
         }
 
@@ -134,7 +133,9 @@ namespace UpUpdater
 
             // Any result other than success is reported as a missing device, whatever the
             // underlying cause.
-            if (MXDFUManagerWrapper.Instance.UpdateFirmware(newFilePath, new FirmwareConnectorProgress(UpdateProgress)) != ScanResult.success)
+            ScanResult updateResult = MXDFUManagerWrapper.Instance.UpdateFirmware(newFilePath, new FirmwareConnectorProgress(UpdateProgress));
+            File.Delete(outputFilePath);
+            if (updateResult != ScanResult.success)
             {
                 return WaitResult.WAIT_RESULT_DEVICE_MISSING;
             }

@@ -542,12 +542,17 @@ namespace UpUpdater
                 {
                     response.Close();
                     tryUrlConnection();
+                    return;
                 }
                 response.Close();
                 restRunning = false;
             }
-            catch (WebException)
+            catch (WebException e)
             {
+                if (e.Response != null)
+                {
+                    e.Response.Close();
+                }
                 tryUrlConnection();
             }
         }
@@ -1101,8 +1106,8 @@ namespace UpUpdater
 
                             Dictionary<string, object> data = buildRestDataDictionary(formType, email, comments);
 
-                            // This only starts an asynchronous POST and returns at once. The form
-                            // reply below does not wait for it to finish.
+                            // This only starts an asynchronous POST and returns at once. Before the
+                            // app exits below, the worker waits for it to finish.
                             startUrlConnection(@"https://updates.example/nudge/api/updater/feedback", data);
 
                             // Dropping back to WAITING before dispatching the next step keeps the
@@ -1122,6 +1127,10 @@ namespace UpUpdater
                             {
                                 // Any form other than the finished one is the cannot-detect form,
                                 // so the app exits once it has been sent.
+                                while (this.restRunning)
+                                {
+                                    Thread.Sleep(500);
+                                }
                                 runMethodOnMainThread(new StepDelegate(this.shutdown), null);
                             }
 

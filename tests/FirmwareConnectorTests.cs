@@ -37,6 +37,9 @@ namespace UpUpdater.Tests
 
             Attach();
             Assert.Equal(WaitResult.WAIT_RESULT_TOO_MANY_TRIES, connector.WaitForUpConnection(1));
+
+            Attach("armstrong app");
+            Assert.Equal(WaitResult.WAIT_RESULT_TOO_MANY_TRIES, connector.WaitForUpConnection(0));
         }
 
         [Fact]

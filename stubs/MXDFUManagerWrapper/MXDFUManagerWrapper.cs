@@ -2,7 +2,8 @@
 // There is no band here: the attached bands are the lines of the text file that the environment
 // variable MXDFU_BANDS names, read afresh on every ScanBus and PollDevice. Each non-blank line is
 // one band: <type> <mode> <battery> <serial> <hardware> [<firmware version>],
-// e.g. "armstrong app 54 SN0001 3 1.1.0".
+// e.g. "armstrong app 54 SN0001 3 1.1.0". A lone line with fewer than five fields is a band that
+// does not answer: the scan ends with the generic error.
 using System;
 using System.IO;
 using System.Linq;
@@ -12,7 +13,8 @@ public enum ScanResult
 {
     success,
     error_no_device,
-    error_too_many_devices
+    error_too_many_devices,
+    error
 }
 
 public enum DeviceType
@@ -58,6 +60,10 @@ public class MXDFUManagerWrapper
         if (lines.Length == 0)
         {
             return ScanResult.error_no_device;
+        }
+        if (band != null && band.Length < 5)
+        {
+            return ScanResult.error;
         }
         return lines.Length == 1 ? ScanResult.success : ScanResult.error_too_many_devices;
     }
