@@ -63,6 +63,7 @@ public class MXDFUManagerWrapper
         }
         if (band != null && band.Length < 5)
         {
+            band = null;
             return ScanResult.error;
         }
         return lines.Length == 1 ? ScanResult.success : ScanResult.error_too_many_devices;
