@@ -153,7 +153,7 @@ namespace UpUpdater
         /// </summary>
         public void updateInformation(string value, Dictionary<string, string> replacements)
         {
-            string xamlString = "<FlowDocument xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\"><Paragraph>" + value + "</Paragraph></FlowDocument>";
+            string xamlString = Constants.XAML_HEADER + value + Constants.XAML_FOOTER;
 
             if (replacements != null)
             {
@@ -163,11 +163,11 @@ namespace UpUpdater
                 }
             }
 
-            xamlString = xamlString.Replace("\\n", @"<LineBreak/>");
-            xamlString = xamlString.Replace("{up24}", "<Bold>UP24</Bold>");
+            xamlString = xamlString.Replace(Constants.TOKEN_NEW_LINE, Constants.XAML_NEW_LINE);
+            xamlString = xamlString.Replace(Constants.TOKEN_UP24, Constants.XAML_UP24);
             // {up24} is replaced before {up}. Neither token contains the other, so this order is
             // not needed for correctness.
-            xamlString = xamlString.Replace("{up}", "<Bold>UP</Bold>");
+            xamlString = xamlString.Replace(Constants.TOKEN_UP, Constants.XAML_UP);
 
             StringReader stringReader = new StringReader(xamlString);
             XmlReader xmlReader = XmlReader.Create(stringReader);
@@ -239,7 +239,7 @@ namespace UpUpdater
 
         private string addWarning(string value)
         {
-            value = @"<Span Foreground=""#ef5c28""><Bold>" + LocalizedStrings.warning + @"</Bold></Span><LineBreak/>" + value;
+            value = Constants.XAML_WARNING_START + LocalizedStrings.warning + Constants.XAML_WARNING_END + Constants.XAML_NEW_LINE + value;
             return value;
         }
 
@@ -1323,7 +1323,7 @@ namespace UpUpdater
         /// </summary>
         private void RunStepWaitingForBand()
         {
-            WaitResult result = firmwareConnector.WaitForUpConnection(75);
+            WaitResult result = firmwareConnector.WaitForUpConnection(Constants.SCANBUS_MAX_ATTEMPTS);
             lock (scanbusThreadLock)
             {
                 this.scanbusThreadState = ScanbusThreadState.WAITING;
