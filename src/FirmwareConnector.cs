@@ -4,7 +4,7 @@ using System.Threading;
 
 namespace UpUpdater
 {
-    /// Handles all the logic for finding & connecting to a device. A wrapper around the DFUManagerWrapper class.
+    /// Handles all the logic for finding & connecting to a device. A wrapper around the MXDFUManagerWrapper class.
     class FirmwareConnector
     {
 

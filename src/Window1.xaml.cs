@@ -352,44 +352,44 @@ namespace UpUpdater
         /// as older. int.Parse throws on non-numeric parts or on a bundled version with fewer than
         /// three parts.
         /// </summary>
-        private bool isNewer(string deviceVersion, string firmwareVersion)
+        private bool isNewer(string deviceVersion, string embeddedVersion)
         {
-            string[] firmwareVersionStrings = deviceVersion.Split(".".ToCharArray());
-            if (firmwareVersionStrings.Length < 3)
+            string[] deviceVersionStrings = deviceVersion.Split(".".ToCharArray());
+            if (deviceVersionStrings.Length < 3)
             {
                 return true;
             }
-            string[] mainVersionStrings = firmwareVersion.Split(".".ToCharArray());
+            string[] embeddedVersionStrings = embeddedVersion.Split(".".ToCharArray());
 
-            int firmwareMajorVersion = int.Parse(firmwareVersionStrings[0]);
-            int firmwareMinorVersion = int.Parse(firmwareVersionStrings[1]);
-            int firmwareMicroVersion = int.Parse(firmwareVersionStrings[2]);
+            int deviceMajorVersion = int.Parse(deviceVersionStrings[0]);
+            int deviceMinorVersion = int.Parse(deviceVersionStrings[1]);
+            int deviceMicroVersion = int.Parse(deviceVersionStrings[2]);
 
-            int mainMajorVersion = int.Parse(mainVersionStrings[0]);
-            int mainMinorVersion = int.Parse(mainVersionStrings[1]);
-            int mainMicroVersion = int.Parse(mainVersionStrings[2]);
+            int embeddedMajorVersion = int.Parse(embeddedVersionStrings[0]);
+            int embeddedMinorVersion = int.Parse(embeddedVersionStrings[1]);
+            int embeddedMicroVersion = int.Parse(embeddedVersionStrings[2]);
 
-            if (firmwareMajorVersion > mainMajorVersion)
+            if (deviceMajorVersion > embeddedMajorVersion)
             {
                 return false;
             }
-            else if (firmwareMajorVersion < mainMajorVersion)
+            else if (deviceMajorVersion < embeddedMajorVersion)
             {
                 return true;
             }
-            else if (firmwareMinorVersion > mainMinorVersion)
+            else if (deviceMinorVersion > embeddedMinorVersion)
             {
                 return false;
             }
-            else if (firmwareMinorVersion < mainMinorVersion)
+            else if (deviceMinorVersion < embeddedMinorVersion)
             {
                 return true;
             }
 
-            return (firmwareMicroVersion < mainMicroVersion);
+            return (deviceMicroVersion < embeddedMicroVersion);
         }
 
-        private bool isPreFlashSyncNeeded(string deviceVersion, string firmwareVersion)
+        private bool isPreFlashSyncNeeded(string deviceVersion, string embeddedVersion)
         {
             return true;
         }
