@@ -206,12 +206,11 @@ namespace UpUpdater
                         size = 32; // a default
                     }
 
-                    double? theSize = size;
-                    range.ApplyPropertyValue(TextElement.FontSizeProperty, theSize.Value * baseSize);
+                    range.ApplyPropertyValue(TextElement.FontSizeProperty, size.Value * baseSize);
 
-                    if (theSize.Value > maxSize)
+                    if (size.Value > maxSize)
                     {
-                        maxSize = theSize.Value;
+                        maxSize = size.Value;
                     }
 
                     // A bold weight alone does not pick the bold face of a custom font, so bold
@@ -268,8 +267,8 @@ namespace UpUpdater
                 return;
             }
 
-            this.smallBatteryView.Value = (double)percent;
-            this.largeBatteryView.Value = (double)percent;
+            this.smallBatteryView.Value = percent;
+            this.largeBatteryView.Value = percent;
         }
 
         private void setButtonText(System.Windows.Controls.Button button, string text)
@@ -1234,8 +1233,7 @@ namespace UpUpdater
                             }
                             else if (isNewer(firmwareVersion, embeddedFirmwareVersion))
                             {
-                                bool preflashSyncNeeded = isPreFlashSyncNeeded(firmwareVersion, embeddedFirmwareVersion);
-                                if (preflashSyncNeeded)
+                                if (isPreFlashSyncNeeded(firmwareVersion, embeddedFirmwareVersion))
                                 {
                                     Dictionary<string, string> versions = new Dictionary<string, string>();
                                     versions[@"version"] = embeddedFirmwareVersion;
